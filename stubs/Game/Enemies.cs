@@ -136,7 +136,7 @@ public class HoarderBugAI : EnemyAI
     {
         foreach (var item in HoarderBugItems)
         {
-            if (item.itemGrabbableObject.transform != null) return item;
+            if (Vector3.Distance(eye.position, item.itemGrabbableObject.transform.position) <= range) return item;
         }
 
         return null;

@@ -8,6 +8,7 @@ using UnityEngine;
 public class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
+    public int scrapValue;
     public bool grabbable = true;
     public bool isHeld;
     public bool isPocketed;

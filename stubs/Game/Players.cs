@@ -3,6 +3,7 @@
 // of their work (damage lowers health, a kill marks the player dead, a teleport moves it, slot methods index ItemSlots).
 using System.Collections.Generic;
 using GameNetcodeStuff;
+using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -108,6 +109,7 @@ namespace GameNetcodeStuff
         public Vector3 serverPlayerPosition;
         public DeadBodyInfo deadBody;
         public Camera gameplayCamera;
+        public TextMeshProUGUI cursorTip;
         public Animator playerBodyAnimator;
         public Animator mapRadarDotAnimator;
         public Light nightVisionRadar;

@@ -59,6 +59,7 @@ public class Item : ScriptableObject
     public int itemId;
     public bool isScrap;
     public bool twoHanded;
+    public string grabAnim;
     public GameObject spawnPrefab;
 }
 
