@@ -1263,6 +1263,7 @@ namespace EnemyCompatibilityFixes
                 _harmony.Patch(update, prefix: new HarmonyMethod(typeof(ModelReplacementUpdaterGuard), nameof(ModelReplacementUpdaterGuard.Prefix)));
                 Logger.LogInfo("ModelReplacement invalid-ragdoll spam guard enabled.");
             });
+            TryLatePatch("manual camera radar target guard", () => _harmony.CreateClassProcessor(typeof(ManualCameraRadarTargetPatch)).Patch());
         }
 
         private void PatchHerobrineBalance()

@@ -1,6 +1,7 @@
 // Stand-in for Lethal Company's enemy types (Assembly-CSharp): EnemyAI and the subclasses whose own methods the
 // plugin patches (each declares them, as the game's do, so no patch lands on every enemy). Hits lower enemyHP,
-// KillEnemy marks the enemy dead and destroys it when asked; AI bodies are empty.
+// KillEnemy marks the enemy dead and destroys it when asked, a Maneater baby faces what it observes, a
+// Hoarder Bug drops its item; other AI bodies are empty.
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -116,9 +117,16 @@ public class CaveDwellerAI : EnemyAI
     public BabyState babyState;
     public GameObject observingObject;
 
-    public void BabyUpdate() { }
+    // While observing, the baby keeps facing the object it observes.
+    public void BabyUpdate()
+    {
+        if (babyState == BabyState.Observing) transform.rotation = Quaternion.LookRotation(observingObject.transform.position - transform.position);
+    }
 
-    public void StopObserving(bool eatScrap) { }
+    public void StopObserving(bool eatScrap)
+    {
+        observingObject = null;
+    }
 }
 
 public class HoarderBugItem
@@ -140,6 +148,13 @@ public class HoarderBugAI : EnemyAI
         }
 
         return null;
+    }
+
+    // Drops the held item here (the game also tells the other machines through its drop RPC).
+    public void DropItemAndCallDropRPC(NetworkObject dropItemNetworkObject, bool droppedInElevator = true)
+    {
+        dropItemNetworkObject.GetComponent<GrabbableObject>().isHeldByEnemy = false;
+        heldItem = null;
     }
 }
 

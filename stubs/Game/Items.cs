@@ -1,5 +1,6 @@
 // Stand-in for Lethal Company's item types (Assembly-CSharp): GrabbableObject and the subclasses the plugin reads.
-// A belt bag's TryAddObjectToBag puts the item into objectsInBag; EnablePhysics switches the item's colliders.
+// A belt bag's TryAddObjectToBag puts the item into objectsInBag; EnablePhysics switches the item's colliders; using a
+// noisemaker plays its noise.
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -24,6 +25,8 @@ public class GrabbableObject : NetworkBehaviour
             if (collider != null) collider.enabled = enable;
         }
     }
+
+    public virtual void ItemActivate(bool used, bool buttonDown = true) { }
 }
 
 public class BeltBagItem : GrabbableObject
@@ -57,8 +60,11 @@ public class SprayPaintItem : GrabbableObject
 
 public class NoisemakerProp : GrabbableObject
 {
+    public AudioSource noiseAudio;
     public AudioClip[] noiseSFX = new AudioClip[1];
     public AudioClip[] noiseSFXFar = new AudioClip[1];
+
+    public override void ItemActivate(bool used, bool buttonDown = true) => noiseAudio.Play();
 }
 
 public class RagdollGrabbableObject : GrabbableObject

@@ -30,6 +30,11 @@ public class SpawnableItemWithRarity
     public int rarity;
 }
 
+public class SpawnableMapObject
+{
+    public GameObject prefabToSpawn;
+}
+
 public class SelectableLevel : ScriptableObject
 {
     public string PlanetName;

@@ -1,5 +1,8 @@
 // Stand-in for Lethal Company's world and scene types (Assembly-CSharp): entrances, the ship teleporter, the map
-// screen, terminal-accessible objects, audio occlusion, interior culling and the sound manager. Fields and empty bodies.
+// screen, terminal-accessible objects, audio occlusion, interior culling and the sound manager. Fields and empty bodies;
+// the map screen's updateMapTarget coroutine picks the radar target whose player is controlled.
+using System.Collections;
+using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -22,10 +25,32 @@ public class ShipTeleporter : NetworkBehaviour
     }
 }
 
+public class TransformAndName
+{
+    public Transform transform;
+}
+
 public class ManualCameraRenderer : NetworkBehaviour
 {
     public Camera mapCamera;
     public PlayerControllerB targetedPlayer;
+    public List<TransformAndName> radarTargets = new List<TransformAndName>();
+    public int targetTransformIndex;
+
+    // Next frame, targets radar target setRadarTargetIndex, or the next one after it whose player is controlled.
+    public IEnumerator updateMapTarget(int setRadarTargetIndex, bool calledFromRPC = true)
+    {
+        yield return null;
+        for (var i = 0; i < radarTargets.Count; i++)
+        {
+            var index = (setRadarTargetIndex + i) % radarTargets.Count;
+            var player = radarTargets[index].transform.GetComponent<PlayerControllerB>();
+            if (!player.isPlayerControlled) continue;
+            targetTransformIndex = index;
+            targetedPlayer = player;
+            yield break;
+        }
+    }
 }
 
 public class TerminalAccessibleObject : NetworkBehaviour
