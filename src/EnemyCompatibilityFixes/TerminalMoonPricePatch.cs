@@ -387,7 +387,7 @@ internal static class TerminalMoonPricePatch
     {
         var normalized = (risk ?? string.Empty).Trim().ToUpperInvariant();
         if (normalized.StartsWith("SS") || normalized.StartsWith("S+")) return "#FF62E6";
-        if (normalized.StartsWith("S")) return "#FF6262";
+        if (normalized.StartsWith("S") && !normalized.Contains("SAFE")) return "#FF6262";
         if (normalized.StartsWith("A")) return "#FF9D4D";
         if (normalized.StartsWith("B")) return "#FFE45E";
         if (normalized.StartsWith("C")) return "#65E8FF";
