@@ -121,15 +121,15 @@ public class TerminalTests
     [Fact]
     public void RiskRanksAndColoursPlainTextAndSingleLines()
     {
-        var terminal = Build(("5 Embrion", "Safe", 150), ("7 Dine", "SS", 600), ("68 Artifice", "X", 1500), ("61 March", "C", 80),
-            ("56 Vow", "C+", 0), ("20 Adamance", "C", 0), ("21 Offense", "C-", 0));
+        var terminal = Build(("5 Embrion", "Safe", 150), ("7 Dine", "SS", 600), ("68 Artifice", "X", 1500), ("61 March", "C", 0),
+            ("56 Vow", "C+", 0), ("20 Adamance", "C", 80), ("21 Offense", "C-", 0));
         const string text = "* Embrion\n* Dine\n* Artifice\n* March\n* Vow (Foggy)\n* Adamance\n* Offense\n";
         WeatherManager.CurrentWeathers[StartOfRound.Instance.levels[4]] = new Weather { Name = "Foggy", Color = new Color(1f, 0f, 0f) };
         try
         {
             Setting(Sorting).BoxedValue = "risk";
             var lines = MoonLines(terminal, text);
-            Assert.Equal(new[] { "Embrion", "Offense", "Adamance", "March", "Vow", "Dine", "Artifice" }, lines.Select(line => line.Split(' ')[1]));
+            Assert.Equal(new[] { "Embrion", "Offense", "March", "Adamance", "Vow", "Dine", "Artifice" }, lines.Select(line => line.Split(' ')[1]));
             Assert.Contains("<color=#70FF70>Risk: Safe</color>", lines[0]);
             Assert.Contains("<color=#65E8FF>Risk: C-</color>", lines[1]);
             Assert.Contains("<color=#FF62E6>Risk: SS</color>", lines[5]);
@@ -176,8 +176,9 @@ public class TerminalTests
         }
     }
 
-    // SCP-999's EnemyType with its prefab; named so that only the prefab's SCP999AI component can identify it.
-    private static EnemyType Scp999(Terminal terminal, string name = "Friendly slime")
+    // SCP-999's EnemyType (named so that only its prefab's SCP999AI component identifies it), another enemy, two
+    // inside AI nodes; a new day (StartGame) so no purchase was made this route.
+    private static EnemyType Scp999()
     {
         var prefab = new GameObject("SCP999");
         FrameDriver.MarkAsPrefab(prefab);
@@ -187,7 +188,7 @@ public class TerminalTests
         other.enemyName = "Blob";
         other.enemyPrefab = new GameObject("Blob");
         var type = ScriptableObject.CreateInstance<EnemyType>();
-        type.enemyName = name;
+        type.enemyName = "Friendly slime";
         type.enemyPrefab = prefab;
         RoundManager.Instance.insideAINodes = new[] { new Vector3(5f, 0f, 5f), new Vector3(9f, 0f, 9f) }
             .Select(position => new GameObject("AINode") { transform = { position = position } }).ToArray();
@@ -199,7 +200,7 @@ public class TerminalTests
     public void BuyScp999SpawnsItInsideOncePerRoute()
     {
         var terminal = Build(Moons);
-        Scp999(terminal);
+        Scp999();
         Assert.Contains("* SCP-999  //  Price: $250\n", terminal.TextPostProcess("Store\n[buyableItemsList]\n", null));
 
         StartOfRound.Instance.inShipPhase = true;
@@ -223,7 +224,7 @@ public class TerminalTests
     public void Scp999RouteResetCreditsClientRequestAndMissingType()
     {
         var terminal = Build(Moons);
-        var type = Scp999(terminal);
+        var type = Scp999();
         Assert.Contains("purchased", Type(terminal, "scp999").displayText);
         StartOfRound.Instance.StartGame();
         terminal.groupCredits = 249;
