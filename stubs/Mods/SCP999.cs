@@ -1,5 +1,5 @@
-// Stand-in for SCP-999 (ProjectSCP.SCP999): SCP999AI, the enemy. SetFeedTrigger turns the collider of its
-// "FeedTrigger" child on or off; without that child it throws NullReferenceException.
+// Stand-in for SCP-999 (ProjectSCP.SCP999): SCP999AI, the enemy component on SCP-999's prefab. SetFeedTrigger turns
+// the collider of its "FeedTrigger" child on or off; without that child it throws NullReferenceException.
 using UnityEngine;
 
 namespace SCP999
