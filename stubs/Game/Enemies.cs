@@ -1,6 +1,8 @@
 // Stand-in for Lethal Company's enemy types (Assembly-CSharp): EnemyAI and the subclasses whose own methods the
-// plugin patches (each declares them, as the game's do, so no patch lands on every enemy). Hits lower enemyHP,
-// KillEnemy marks the enemy dead and destroys it when asked; AI bodies are empty.
+// plugin patches (each declares them, as the game's do, so no patch lands on every enemy). EnemyAI.HitEnemy leaves
+// enemyHP alone, as the game's base does (an enemy that can be hurt lowers it in its own override), KillEnemy marks
+// the enemy dead and destroys it when asked; JesterAI.DoAIInterval moves the agent to its destination; other AI
+// bodies are empty.
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -15,6 +17,7 @@ public class EnemyAI : NetworkBehaviour
     public bool isOutside;
     public int currentBehaviourStateIndex;
     public PlayerControllerB targetPlayer;
+    public Vector3 destination;
     public NavMeshAgent agent;
     public Animator creatureAnimator;
     public Transform eye;
@@ -32,7 +35,6 @@ public class EnemyAI : NetworkBehaviour
 
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
-        enemyHP -= force;
     }
 
     public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
@@ -67,7 +69,10 @@ public class JesterAI : EnemyAI
 
     public override void Update() { }
 
-    public override void DoAIInterval() { }
+    public override void DoAIInterval()
+    {
+        agent.SetDestination(destination);
+    }
 }
 
 public class MaskedPlayerEnemy : EnemyAI
