@@ -1,7 +1,8 @@
 // Stand-in for the Emergency Dice mod (MysteryDice): dice whose SetupRollToEffectMapping adds each number's effect to
 // RollToEffect (a second setup adds the same numbers again and throws), which a holder's use drops, blocks and rolls
 // (DropAndBlock; user 6409046 is an enemy) and whose Roll logs the effect for where the local player is; the Big
-// Bertha effect that spawns Surfaced's Bertha on the ship lever, and the Networker RPCs that spawn teleport traps.
+// Bertha effect that spawns Surfaced's Bertha on the ship lever, and the Networker RPCs that spawn teleport traps. The Fly effect keeps the
+// local player's flight in static fields (CanFly, isFlying, and tapCount, the jump presses counted towards taking off).
 using System.Collections.Generic;
 using BepInEx.Logging;
 using UnityEngine;
@@ -84,5 +85,15 @@ namespace MysteryDice
         public void TPOverflowServerRPC() => Object.Instantiate(Patches.GetEnemies.SpawnableTP.prefabToSpawn);
 
         public void TPOverflowOutsideServerRPC() => Object.Instantiate(Patches.GetEnemies.SpawnableTP.prefabToSpawn);
+    }
+}
+
+namespace MysteryDice.Effects
+{
+    public class Fly
+    {
+        public static bool CanFly;
+        public static bool isFlying;
+        public static int tapCount;
     }
 }
