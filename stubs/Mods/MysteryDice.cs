@@ -66,6 +66,13 @@ namespace MysteryDice.Patches
 
 namespace MysteryDice.Effects
 {
+    public class Fly
+    {
+        public static bool CanFly;
+        public static bool isFlying;
+        public static int tapCount;
+    }
+
     public static class BerthaLever
     {
         public static void SpawnBerthaOnLever()
@@ -85,15 +92,5 @@ namespace MysteryDice
         public void TPOverflowServerRPC() => Object.Instantiate(Patches.GetEnemies.SpawnableTP.prefabToSpawn);
 
         public void TPOverflowOutsideServerRPC() => Object.Instantiate(Patches.GetEnemies.SpawnableTP.prefabToSpawn);
-    }
-}
-
-namespace MysteryDice.Effects
-{
-    public class Fly
-    {
-        public static bool CanFly;
-        public static bool isFlying;
-        public static int tapCount;
     }
 }
