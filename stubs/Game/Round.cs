@@ -74,7 +74,7 @@ public class StartOfRound : NetworkBehaviour
     public GameObject[] allPlayerObjects = new GameObject[0];
     public Dictionary<ulong, int> ClientPlayerList = new Dictionary<ulong, int>();
     public List<ulong> fullyLoadedPlayers = new List<ulong>();
-    public int mostRecentlyJoinedClient;
+    public bool mostRecentlyJoinedClient;
     public int livingPlayers;
     public bool allPlayersDead;
     public bool inShipPhase = true;
@@ -122,7 +122,7 @@ public class StartOfRound : NetworkBehaviour
     public void OnPlayerConnectedClientRpc(ulong clientId, int connectedPlayers, ulong[] connectedPlayerIdsOrdered, int assignedPlayerObjectId, int serverMoneyAmount, int levelID, int profitQuota, int timeUntilDeadline, int quotaFulfilled, int randomSeed, bool isChallenge)
     {
         ClientPlayerList[clientId] = assignedPlayerObjectId;
-        mostRecentlyJoinedClient = (int)clientId;
+        mostRecentlyJoinedClient = clientId == NetworkManager.Singleton.LocalClientId;
     }
 
     public void SyncAlreadyHeldObjectsServerRpc(int joiningClientId)

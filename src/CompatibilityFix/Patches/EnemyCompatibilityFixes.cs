@@ -561,12 +561,13 @@ namespace EnemyCompatibilityFixes
 
         private static int GetPercent(string risk)
         {
+            if (risk.Contains("SAFE") || risk.Contains("EASY")) return _d.Value;
             if (risk.StartsWith("SS", StringComparison.Ordinal)) return _ss.Value;
             if (risk.StartsWith("S", StringComparison.Ordinal)) return _s.Value;
             if (risk.StartsWith("A", StringComparison.Ordinal)) return _a.Value;
             if (risk.StartsWith("B", StringComparison.Ordinal)) return _b.Value;
             if (risk.StartsWith("C", StringComparison.Ordinal)) return _c.Value;
-            if (risk.StartsWith("D", StringComparison.Ordinal) || risk.Contains("SAFE") || risk.Contains("EASY")) return _d.Value;
+            if (risk.StartsWith("D", StringComparison.Ordinal)) return _d.Value;
             return _unknown.Value;
         }
     }
