@@ -562,7 +562,7 @@ namespace EnemyCompatibilityFixes
         private static int GetPercent(string risk)
         {
             if (risk.StartsWith("SS", StringComparison.Ordinal)) return _ss.Value;
-            if (risk.StartsWith("S", StringComparison.Ordinal)) return _s.Value;
+            if (risk.StartsWith("S", StringComparison.Ordinal) && !risk.Contains("SAFE")) return _s.Value;
             if (risk.StartsWith("A", StringComparison.Ordinal)) return _a.Value;
             if (risk.StartsWith("B", StringComparison.Ordinal)) return _b.Value;
             if (risk.StartsWith("C", StringComparison.Ordinal)) return _c.Value;
