@@ -83,7 +83,11 @@ public class MaskedPlayerEnemy : EnemyAI
 
     public override void Update() { }
 
-    public override void DoAIInterval() { }
+    // The Masked's AI heads for its target player.
+    public override void DoAIInterval()
+    {
+        if (targetPlayer != null) agent.SetDestination(targetPlayer.transform.position);
+    }
 
     public override void KillEnemy(bool destroy = false)
     {

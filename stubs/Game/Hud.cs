@@ -60,10 +60,15 @@ public class HUDManager : MonoBehaviour
         ShownTips.Add(headerText + ": " + bodyText);
     }
 
+    // Sends the typed text to chat (recorded in SentChat) and clears the field.
     public void SubmitChat_performed()
     {
+        if (chatTextField.text.Length > 0) SentChat.Add(chatTextField.text);
         chatTextField.text = string.Empty;
     }
+
+    // Stand-in record of the chat messages sent (there is no server to receive them).
+    public readonly List<string> SentChat = new List<string>();
 
     public void SyncAllPlayerLevelsServerRpc()
     {
