@@ -1,8 +1,10 @@
 // Stand-in for ModelReplacementAPI (meow.ModelReplacementAPI): BodyReplacementBase, the replacement model on a
 // player. UpdateItemTransform moves heldItem into the model's hand once it is the item in the player's current slot,
-// which it reads from controller.ItemSlots (out of range for a slot index past the inventory). AvatarUpdater finds
-// bones by name under the replacement model (avatar) and the player, and UpdateModel moves the avatar's spine onto
-// the player's (throwing NullReferenceException when a spine is missing).
+// which it reads from controller.ItemSlots (out of range for a slot index past the inventory); CreateAndParentRagdoll
+// builds the replacement ragdoll under the game's ragdoll. The Masked replacement's LateUpdate updates its avatar
+// while the avatar is enabled; MaskedAvatarUpdater.UpdateModel puts the replacement model where the Masked is.
+// AvatarUpdater finds bones by name under the replacement model (avatar) and the player, and UpdateModel moves the
+// avatar's spine onto the player's (throwing NullReferenceException when a spine is missing).
 using GameNetcodeStuff;
 using UnityEngine;
 
@@ -11,6 +13,7 @@ namespace ModelReplacement
     public class BodyReplacementBase : MonoBehaviour
     {
         public GrabbableObject heldItem;
+        public GameObject replacementDeadBody;
 
         public PlayerControllerB controller { get; set; }
 
@@ -18,6 +21,39 @@ namespace ModelReplacement
         {
             if (heldItem == null) return;
             if (controller.ItemSlots[controller.currentItemSlot] == heldItem) heldItem.transform.position = transform.position;
+        }
+
+        public void CreateAndParentRagdoll(DeadBodyInfo bodyinfo)
+        {
+            replacementDeadBody = new GameObject("Replacement ragdoll");
+            replacementDeadBody.AddComponent<SkinnedMeshRenderer>();
+            replacementDeadBody.transform.SetParent(bodyinfo.transform, false);
+        }
+    }
+}
+
+namespace ModelReplacement.Scripts.Enemies
+{
+    public class MaskedAvatarUpdater : MonoBehaviour
+    {
+        public Animator replacementAnimator;
+
+        public void UpdateModel()
+        {
+            replacementAnimator.transform.SetPositionAndRotation(transform.position, transform.rotation);
+        }
+    }
+}
+
+namespace ModelReplacement.Monobehaviors.Enemies
+{
+    public class MaskedReplacementBase : MonoBehaviour
+    {
+        public Scripts.Enemies.MaskedAvatarUpdater avatar { get; set; }
+
+        private void LateUpdate()
+        {
+            if (avatar.enabled) avatar.UpdateModel();
         }
     }
 }
