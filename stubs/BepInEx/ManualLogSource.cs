@@ -24,9 +24,7 @@ namespace BepInEx.Logging
 
         public void LogError(object data) => Write("Error", data);
 
-        public void LogDebug(object data) => Write("Debug", data);
 
-        public void LogMessage(object data) => Write("Message", data);
 
         private void Write(string level, object data)
         {

@@ -46,7 +46,6 @@ public class SelectableLevel : ScriptableObject
     public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
     public int minScrap = 8;
-    public int maxScrap = 8;
 }
 
 public class EnemyType : ScriptableObject
@@ -84,7 +83,6 @@ public class StartOfRound : NetworkBehaviour
     public int livingPlayers;
     public bool allPlayersDead;
     public bool inShipPhase = true;
-    public bool shipHasLanded;
     public SelectableLevel[] levels = new SelectableLevel[0];
     public SelectableLevel currentLevel;
     public int randomMapSeed;
@@ -166,7 +164,6 @@ public class RoundManager : NetworkBehaviour
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     public GameObject[] insideAINodes = new GameObject[0];
     public GameObject mapPropsContainer;
-    public Transform spawnedScrapContainer;
     public DunGen.RuntimeDungeon dungeonGenerator;
     public readonly List<GrabbableObject> SpawnedScrap = new List<GrabbableObject>();
 

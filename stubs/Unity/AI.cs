@@ -60,7 +60,6 @@ namespace UnityEngine.AI
             set => SetDestination(value);
         }
 
-        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
 
         public bool SetDestination(Vector3 target)
         {

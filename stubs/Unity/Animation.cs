@@ -82,7 +82,6 @@ namespace UnityEngine
             return unchecked((int)~crc);
         }
 
-        public int GetLayerIndex(string layerName) => _controller != null && layerName == "Base Layer" ? 0 : -1;
         public float GetLayerWeight(int layerIndex) => _layerWeights.TryGetValue(layerIndex, out var weight) ? weight : layerIndex == 0 ? 1f : 0f;
         public void SetLayerWeight(int layerIndex, float weight) => _layerWeights[layerIndex] = weight;
 
@@ -101,10 +100,6 @@ namespace UnityEngine
         public void SetBool(int id, bool value) => Set(null, id, AnimatorControllerParameterType.Bool, value);
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => Get(id) is bool value && value;
-        public void SetFloat(string name, float value) => Set(name, StringToHash(name), AnimatorControllerParameterType.Float, value);
-        public float GetFloat(string name) => Get(StringToHash(name)) is float value ? value : 0f;
-        public void SetInteger(string name, int value) => Set(name, StringToHash(name), AnimatorControllerParameterType.Int, value);
-        public int GetInteger(string name) => Get(StringToHash(name)) is int value ? value : 0;
         public void SetTrigger(string name) => Set(name, StringToHash(name), AnimatorControllerParameterType.Trigger, true);
         public void ResetTrigger(string name) => Set(name, StringToHash(name), AnimatorControllerParameterType.Trigger, false);
 

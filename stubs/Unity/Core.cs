@@ -366,7 +366,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => FrameDriver.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) => FrameDriver.StopCoroutines(this, routine, null);
         public void StopCoroutine(IEnumerator routine) => FrameDriver.StopCoroutines(this, null, routine);
-        public void StopAllCoroutines() => FrameDriver.StopCoroutines(this, null, null);
     }
 
     public class ScriptableObject : Object

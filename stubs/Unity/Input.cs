@@ -69,8 +69,6 @@ namespace UnityEngine
     {
         private static readonly Dictionary<KeyCode, KeyState> Keys = new Dictionary<KeyCode, KeyState>();
         public static bool GetKey(KeyCode key) => State(key).Down;
-        public static bool GetKeyDown(KeyCode key) => State(key).Pressed;
-        public static bool GetKeyUp(KeyCode key) => State(key).Released;
 
         // Stand-in extra: presses or releases a key (also on Keyboard.current).
         public static void SetKey(KeyCode key, bool down)
@@ -187,7 +185,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => state.Down;
         public bool wasPressedThisFrame => state.Pressed;
-        public bool wasReleasedThisFrame => state.Released;
     }
 
     public class Vector2Control
