@@ -54,14 +54,13 @@ namespace UnityEngine
 
     internal sealed class KeyState
     {
-        internal bool Down, Pressed, Released;
+        internal bool Down, Pressed;
 
         internal void Set(bool down)
         {
             if (Down == down) return;
             Down = down;
             if (down) Pressed = true;
-            else Released = true;
         }
     }
 
@@ -86,12 +85,12 @@ namespace UnityEngine
 
         internal static void EndFrame()
         {
-            foreach (var state in Keys.Values) state.Pressed = state.Released = false;
+            foreach (var state in Keys.Values) state.Pressed = false;
         }
 
         internal static void ReleaseAll()
         {
-            foreach (var state in Keys.Values) state.Down = state.Pressed = state.Released = false;
+            foreach (var state in Keys.Values) state.Down = state.Pressed = false;
         }
 
         // KeyCode names to InputSystem Key names and back.
@@ -154,12 +153,12 @@ namespace UnityEngine.InputSystem
 
         internal static void EndFrame()
         {
-            foreach (var control in current._keys.Values) control.state.Pressed = control.state.Released = false;
+            foreach (var control in current._keys.Values) control.state.Pressed = false;
         }
 
         internal static void ReleaseAll()
         {
-            foreach (var control in current._keys.Values) control.state.Down = control.state.Pressed = control.state.Released = false;
+            foreach (var control in current._keys.Values) control.state.Down = control.state.Pressed = false;
         }
     }
 
