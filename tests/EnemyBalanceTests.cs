@@ -193,13 +193,13 @@ public class EnemyBalanceTests
     }
 
     [Fact]
-    public void PlayingBoomboxNearbyClosesJesterAndLeadsIt()
+    public void BoomboxPlayingNearbyForTheCalmSecondsClosesJesterAndLeadsIt()
     {
         Host.Scene();
         var player = Scene.Round(1).allPlayerScripts[0];
         NavMesh.AddSurface(new Bounds(Vector3.zero, new Vector3(200f, 4f, 200f)));
         var boombox = new GameObject("Boombox").AddComponent<BoomboxItem>();
-        boombox.transform.position = new Vector3(10f, 0f, 0f);
+        boombox.transform.position = new Vector3(2f, 0f, 0f);
         boombox.isPlayingMusic = true;
         var near = Jester(2);
         var far = Jester(2, 0, new Vector3(30f, 0f, 0f));
@@ -209,21 +209,41 @@ public class EnemyBalanceTests
             jester.destination = new Vector3(0f, 0f, -20f);
             jester.agent = jester.gameObject.AddComponent<NavMeshAgent>();
         }
+        var calm = Set("Jester boombox calm seconds", 10f);
+        try
+        {
+            FrameDriver.Run(250, 0.02f);
+            boombox.isPlayingMusic = false;
+            FrameDriver.Step();
+            boombox.isPlayingMusic = true;
+            FrameDriver.Run(250, 0.02f);
+            boombox.transform.position = new Vector3(60f, 0f, 0f);
+            FrameDriver.Step();
+            boombox.transform.position = new Vector3(2f, 0f, 0f);
+            FrameDriver.Run(495, 0.02f);
+            near.DoAIInterval();
+            Assert.True(near.currentBehaviourStateIndex == 2 && near.targetPlayer == player);
+            Assert.Equal(near.destination, near.agent.destination);
 
-        FrameDriver.Step();
-        near.DoAIInterval();
-        far.DoAIInterval();
-        Assert.Equal(0, near.currentBehaviourStateIndex);
-        Assert.Null(near.targetPlayer);
-        Assert.Equal(boombox.transform.position, near.agent.destination);
-        Assert.Equal(2, far.currentBehaviourStateIndex);
-        Assert.Equal(player, far.targetPlayer);
-        Assert.Equal(far.destination, far.agent.destination);
+            FrameDriver.Run(30, 0.02f);
+            near.DoAIInterval();
+            far.DoAIInterval();
+            Assert.Equal(0, near.currentBehaviourStateIndex);
+            Assert.Null(near.targetPlayer);
+            Assert.Equal(boombox.transform.position, near.agent.destination);
+            Assert.Equal(2, far.currentBehaviourStateIndex);
+            Assert.Equal(player, far.targetPlayer);
+            Assert.Equal(far.destination, far.agent.destination);
 
-        boombox.isPlayingMusic = false;
-        FrameDriver.Step(0.3f);
-        near.DoAIInterval();
-        Assert.Equal(near.destination, near.agent.destination);
+            boombox.isPlayingMusic = false;
+            FrameDriver.Step(0.3f);
+            near.DoAIInterval();
+            Assert.Equal(near.destination, near.agent.destination);
+        }
+        finally
+        {
+            Set("Jester boombox calm seconds", calm);
+        }
     }
 
     [Fact]
@@ -251,6 +271,7 @@ public class EnemyBalanceTests
         var other = Enemy<ScaryAI>();
         scary.MoveToClosestPlayer();
         foreach (var player in players) player.isPlayerControlled = true;
+        FrameDriver.Step();
 
         scary.EmitPSClientRpc();
         scary.MoveToClosestPlayer();
@@ -258,11 +279,11 @@ public class EnemyBalanceTests
         Assert.Null(scary.targetPlayer);
         Assert.Equal(players[0], other.targetPlayer);
         scary.targetPlayer = players[1];
-        scary.timeSinceHittingLocalPlayer = 44.9f;
+        FrameDriver.Run(449, 0.1f);
         scary.PerformTeleportIfFacingPlayer().MoveNext();
         Assert.Equal(Vector3.zero, scary.transform.position);
 
-        scary.timeSinceHittingLocalPlayer = 45f;
+        FrameDriver.Run(2, 0.1f);
         scary.PerformTeleportIfFacingPlayer().MoveNext();
         Assert.Equal(new Vector3(5f, 0f, 2f), scary.transform.position);
         scary.MoveToClosestPlayer();

@@ -221,7 +221,6 @@ public class TimeOfDay : NetworkBehaviour
     public int profitQuota = 130;
     public int timesFulfilledQuota;
     public int daysUntilDeadline = 3;
-    public float timeUntilDeadline = 3240f;
     public int quotaIncrease = 200;
     public readonly List<int> SyncedQuotas = new List<int>();
 

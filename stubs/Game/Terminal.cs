@@ -1,6 +1,6 @@
 // Stand-in for Lethal Company's terminal types (Assembly-CSharp): Terminal, TerminalNode, TerminalKeyword,
 // CompatibleNoun, TerminalNodesList. TextPostProcess returns the text it is given; ParsePlayerSentence reads the
-// words the player typed (the last textAdded characters of screenText) and finds a keyword's node or returns null;
+// words the player typed (the last textAdded characters of screenText) and finds a keyword's noun node or returns null;
 // LoadNewNodeIfAffordable takes the node's itemCost from groupCredits when affordable.
 using System;
 using System.Collections.Generic;
@@ -27,7 +27,6 @@ public class CompatibleNoun
 public class TerminalKeyword : ScriptableObject
 {
     public string word;
-    public TerminalNode specialKeywordResult;
     public CompatibleNoun[] compatibleNouns;
 }
 
@@ -44,7 +43,6 @@ public class Terminal : NetworkBehaviour
     public TerminalNodesList terminalNodes;
     public int groupCredits;
     public int numberOfItemsInDropship;
-    public TerminalNode currentNode;
     public readonly List<int> SyncedCredits = new List<int>();
 
     private void Start()
@@ -64,7 +62,7 @@ public class Terminal : NetworkBehaviour
         foreach (var keyword in terminalNodes.allKeywords)
         {
             if (keyword.word != words[0]) continue;
-            if (words.Length == 1) return keyword.specialKeywordResult;
+            if (words.Length == 1) return null;
             foreach (var noun in keyword.compatibleNouns ?? new CompatibleNoun[0])
             {
                 if (noun.noun != null && noun.noun.word == words[1]) return noun.result;
@@ -78,7 +76,6 @@ public class Terminal : NetworkBehaviour
     {
         if (node.itemCost > groupCredits) return;
         groupCredits -= node.itemCost;
-        currentNode = node;
     }
 
     public void SyncGroupCreditsClientRpc(int newGroupCredits, int numItemsInShip)

@@ -1,7 +1,7 @@
 // Stand-in for the Scary mod (Scary.ScaryAI): MoveToClosestPlayer targets the closest living player and heads for
 // them (NullReferenceException when no player exists), PerformTeleportIfFacingPlayer is a coroutine that puts Scary
 // in front of its target, EmitPSClientRpc plays the scare on the clients (no particles here), and
-// timeSinceHittingLocalPlayer counts the seconds since the last scare.
+// timeSinceHittingLocalPlayer counts the seconds of game time since the last scare, each frame.
 using System.Collections;
 using GameNetcodeStuff;
 using UnityEngine;
@@ -11,6 +11,8 @@ namespace Scary
     public class ScaryAI : EnemyAI
     {
         public float timeSinceHittingLocalPlayer;
+
+        public override void Update() => timeSinceHittingLocalPlayer += Time.deltaTime;
 
         public void MoveToClosestPlayer()
         {

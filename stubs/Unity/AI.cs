@@ -50,7 +50,6 @@ namespace UnityEngine.AI
         public float baseOffset { get; set; }
         public bool updateRotation { get; set; } = true;
         public bool isStopped { get; set; }
-        public Vector3 velocity { get; set; }
         public bool hasPath { get; private set; }
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy && NavMesh.Contains(transform.position);
 

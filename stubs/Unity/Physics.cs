@@ -59,7 +59,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public Vector3 velocity { get; set; }
 
         public Vector3 position
         {

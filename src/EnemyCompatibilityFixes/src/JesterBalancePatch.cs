@@ -21,6 +21,7 @@ internal static class JesterBalancePatch
     private static readonly Dictionary<int, float> NextScan = new();
     private static readonly Dictionary<int, float> NextPathUpdate = new();
     private static readonly Dictionary<int, BoomboxItem> ActiveTargets = new();
+    private static readonly Dictionary<int, float> CalmSince = new();
 
     internal static void Initialize(
         ConfigEntry<bool> enabled,
@@ -70,6 +71,7 @@ internal static class JesterBalancePatch
         var now = Time.unscaledTime;
         if (!IsUsableTarget(jester, target))
         {
+            CalmSince[jesterId] = now;
             var nextScan = NextScan.TryGetValue(jesterId, out var scheduled) ? scheduled : 0f;
             if (now < nextScan) return false;
 
@@ -85,6 +87,12 @@ internal static class JesterBalancePatch
         }
 
         if (target == null) return false;
+        if (now - CalmSince[jesterId] < _calmSeconds.Value)
+        {
+            if (Vector3.Distance(target.transform.position, jester.transform.position) > Mathf.Max(1f, _boomboxRadius.Value))
+                ActiveTargets.Remove(jesterId);
+            return false;
+        }
 
         var wasOpen = jester.currentBehaviourStateIndex != 0;
         if (wasOpen) jester.SwitchToBehaviourState(0);
@@ -120,7 +128,7 @@ internal static class JesterBalancePatch
             return false;
         }
 
-        return true;
+        return Time.unscaledTime - CalmSince[jesterId] >= _calmSeconds.Value;
     }
 
     private static void MaintainMovement(JesterAI jester, BoomboxItem target)
