@@ -42,9 +42,8 @@ namespace UnityEngine
             }
             SendAll(behaviours, "FixedUpdate");
             SendAll(behaviours, "Update");
-            RunCoroutines(false);
+            RunCoroutines();
             SendAll(behaviours, "LateUpdate");
-            RunCoroutines(true);
             Input.EndFrame();
             InputSystem.Keyboard.EndFrame();
             _inFrame = false;
@@ -147,7 +146,7 @@ namespace UnityEngine
             if (method == null) return;
             try
             {
-                if (method.Invoke(b, null) is IEnumerator routine) StartCoroutine(b, routine);
+                method.Invoke(b, null);
             }
             catch (TargetInvocationException e)
             {
@@ -310,61 +309,23 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner, Coroutine coroutine, IEnumerator routine)
-        {
-            foreach (var co in Coroutines)
-                if (ReferenceEquals(co.owner, owner) && (coroutine == null && routine == null || ReferenceEquals(co, coroutine) || ReferenceEquals(co.routine, routine)))
-                    co.done = true;
-        }
-
-        // Runs a coroutine up to its next yield; false once it has finished.
+        // Runs a coroutine up to its next yield (each yield waits one frame); false once it has finished.
         private static bool Advance(Coroutine co)
         {
             co.lastFrame = Time.frameCount;
-            co.resumeAt = 0f;
-            co.atEndOfFrame = false;
-            co.waitFor = null;
-            while (co.stack.Count > 0)
+            try
             {
-                var top = co.stack.Peek();
-                bool moved;
-                try
-                {
-                    moved = top.MoveNext();
-                }
-                catch (Exception e)
-                {
-                    Report(e);
-                    break;
-                }
-                if (!moved)
-                {
-                    co.stack.Pop();
-                    continue;
-                }
-                switch (top.Current)
-                {
-                    case IEnumerator nested:
-                        co.stack.Push(nested);
-                        continue;
-                    case WaitForSeconds wait:
-                        co.resumeAt = Time.time + wait.seconds;
-                        return true;
-                    case WaitForEndOfFrame _:
-                        co.atEndOfFrame = true;
-                        return true;
-                    case Coroutine other:
-                        co.waitFor = other;
-                        return true;
-                    default:
-                        return true;
-                }
+                if (co.routine.MoveNext()) return true;
+            }
+            catch (Exception e)
+            {
+                Report(e);
             }
             co.done = true;
             return false;
         }
 
-        private static void RunCoroutines(bool endOfFrame)
+        private static void RunCoroutines()
         {
             foreach (var co in Coroutines.ToArray())
             {
@@ -374,18 +335,9 @@ namespace UnityEngine
                     co.done = true;
                     continue;
                 }
-                if (co.atEndOfFrame != endOfFrame || !endOfFrame && co.lastFrame == Time.frameCount) continue;
-                if (co.waitFor != null && !co.waitFor.done || Time.time < co.resumeAt) continue;
-                Resume(co);
+                if (co.lastFrame != Time.frameCount) Advance(co);
             }
             Coroutines.RemoveAll(co => co.done);
-        }
-
-        // A coroutine that finishes lets the ones waiting for it go on in the same frame.
-        private static void Resume(Coroutine co)
-        {
-            if (Advance(co)) return;
-            foreach (var waiter in Coroutines.Where(other => ReferenceEquals(other.waitFor, co) && !other.done).ToArray()) Resume(waiter);
         }
     }
 }

@@ -15,10 +15,7 @@ namespace Unity.Collections
     public enum Allocator
     {
         Invalid = 0,
-        None = 0,
-        Temp = 2,
-        TempJob = 3,
-        Persistent = 4
+        Temp = 2
     }
 }
 
@@ -29,8 +26,7 @@ namespace Unity.Netcode
         Unreliable,
         UnreliableSequenced,
         Reliable,
-        ReliableSequenced,
-        ReliableFragmentedSequenced
+        ReliableSequenced
     }
 
     public class NetworkClient
@@ -126,13 +122,8 @@ namespace Unity.Netcode
 
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>(true);
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
-        public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
-        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
     }
 
     public class NetworkVariable<T>
@@ -207,9 +198,6 @@ namespace Unity.Netcode
             _buffer = new Buffer { Data = new byte[Math.Max(0, size)], MaxSize = Math.Max(size, maxSize) };
         }
 
-        public int Length => _buffer.Length;
-        public int Position => _buffer.Length;
-
         public bool TryBeginWrite(int bytes)
         {
             if (_buffer.Length + bytes > _buffer.MaxSize) return false;
@@ -221,18 +209,6 @@ namespace Unity.Netcode
         {
             var copy = value;
             Write(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref copy, 1)));
-        }
-
-        public void WriteValue<T>(in T value) where T : unmanaged => WriteValueSafe(in value);
-
-        public void WriteValueSafe(string s, bool oneByteChars = false)
-        {
-            WriteValueSafe((uint)s.Length);
-            foreach (var c in s)
-            {
-                if (oneByteChars) WriteValueSafe((byte)c);
-                else WriteValueSafe(c);
-            }
         }
 
         private void Write(ReadOnlySpan<byte> bytes)
@@ -264,40 +240,12 @@ namespace Unity.Netcode
             _cursor = new Cursor { Data = buffer.AsSpan(offset, length < 0 ? buffer.Length - offset : length).ToArray() };
         }
 
-        public FastBufferReader(FastBufferWriter writer, Allocator copyAllocator, int length = -1, int offset = 0)
-            : this(writer.ToArray(), copyAllocator, length, offset)
-        {
-        }
-
-        public int Position => _cursor.Position;
-        public int Length => _cursor.Data.Length;
         public bool TryBeginRead(int bytes) => _cursor.Position + bytes <= _cursor.Data.Length;
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
             value = default;
             Read(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref value, 1)));
-        }
-
-        public void ReadValue<T>(out T value) where T : unmanaged => ReadValueSafe(out value);
-
-        public void ReadValueSafe(out string s, bool oneByteChars = false)
-        {
-            ReadValueSafe(out uint length);
-            var chars = new char[length];
-            for (var i = 0; i < chars.Length; i++)
-            {
-                if (oneByteChars)
-                {
-                    ReadValueSafe(out byte b);
-                    chars[i] = (char)b;
-                }
-                else
-                {
-                    ReadValueSafe(out chars[i]);
-                }
-            }
-            s = new string(chars);
         }
 
         private void Read(Span<byte> bytes)

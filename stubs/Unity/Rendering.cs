@@ -128,10 +128,6 @@ namespace UnityEngine
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
     }
-
-    public class AudioLowPassFilter : Behaviour
-    {
-    }
 }
 
 namespace UnityEngine.Rendering
