@@ -1,5 +1,6 @@
 // Jobs D7-D9: Masked corpses, possession and animation, with the mods they work with, through the loaded plugin.
 using GameNetcodeStuff;
+using BepInEx.Configuration;
 using HarmonyLib;
 using ModelReplacement;
 using ModelReplacement.Monobehaviors.Enemies;
@@ -157,6 +158,32 @@ public class MaskedTests
         local.isPlayerDead = false;
         Step();
         Assert.False(masked.agent.isStopped);
+
+        // Keys whose Input System names differ (keypad, Return) work; a key no keyboard has falls back to its default.
+        var settings = Host.Plugin.Config;
+        var (possessionKey, emoteKey) = (settings[new("Masked possession", "Possession key")], settings[new("Masked possession", "Random emote key")]);
+        local.isPlayerDead = true;
+        emotes[masked].performingEmote = null;
+        try
+        {
+            possessionKey.BoxedValue = new KeyboardShortcut(KeyCode.KeypadEnter);
+            emoteKey.BoxedValue = new KeyboardShortcut(KeyCode.Return);
+            Press(Key.M);
+            Assert.False(masked.agent.isStopped || emotes[masked].performingEmote != null);
+            Press(Key.NumpadEnter);
+            Assert.True(masked.agent.isStopped);
+            Press(Key.Enter);
+            Assert.NotNull(emotes[masked].performingEmote);
+            emotes[masked].performingEmote = null;
+            emoteKey.BoxedValue = new KeyboardShortcut(KeyCode.Mouse0);
+            Press(Key.K);
+            Assert.NotNull(emotes[masked].performingEmote);
+        }
+        finally
+        {
+            possessionKey.BoxedValue = new KeyboardShortcut(KeyCode.M);
+            emoteKey.BoxedValue = new KeyboardShortcut(KeyCode.K);
+        }
     }
 
     [Fact]

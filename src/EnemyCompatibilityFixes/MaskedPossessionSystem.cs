@@ -106,7 +106,9 @@ internal static class MaskedPossessionSystem {
         var keyCode = entry?.Value.MainKey ?? fallback;
         var name = keyCode.ToString();
         if (name.StartsWith("Alpha", StringComparison.Ordinal)) name = "Digit" + name.Substring(5);
-        if (!Enum.TryParse(name, true, out Key key)) key = Key.M;
+        if (name.StartsWith("Keypad", StringComparison.Ordinal)) name = "Numpad" + name.Substring(6);
+        name = name == "Return" ? "Enter" : name.Replace("Control", "Ctrl");
+        if (!Enum.TryParse(name, true, out Key key) && !Enum.TryParse(fallback.ToString(), true, out key)) return false;
         return keyboard[key].wasPressedThisFrame;
     }
 
