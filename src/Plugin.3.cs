@@ -907,9 +907,10 @@ namespace EnemyCompatibilityFixes
             player.isPlayerDead = false;
             player.isPlayerControlled = true;
             RestorePlayerNetworkIdentity(round, id, player);
-            player.isInElevator = true;
-            player.isInHangarShipRoom = true;
-            player.isInsideFactory = false;
+            bool in_ship = _requireShip.Value || IsBodyInsideShip(body);
+            player.isInElevator = in_ship;
+            player.isInHangarShipRoom = in_ship;
+            player.isInsideFactory = !in_ship && (body?.grabBodyObject?.isInFactory ?? player.isInsideFactory);
             player.parentedToElevatorLastFrame = false;
             player.setPositionOfDeadPlayer = false;
             player.hasBegunSpectating = false;

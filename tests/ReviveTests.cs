@@ -146,6 +146,24 @@ public class ReviveTests
         Hold(10f);
         Assert.Equal("REVIVE UNAVAILABLE", Label(expiring));
         Assert.True(late.isPlayerDead);
+
+        // Without the ship rule, a body revived where it lies in the facility leaves its player inside.
+        var requireShip = Host.Plugin.Config[new BepInEx.Configuration.ConfigDefinition("Revive", "Require body inside ship")];
+        requireShip.BoxedValue = false;
+        try
+        {
+            Ship(2);
+            body = Kill(first = Player(1), Vector3.right * 20f);
+            body.grabBodyObject = new GameObject("Carried").AddComponent<RagdollGrabbableObject>();
+            body.grabBodyObject.isInFactory = true;
+            Player(0).transform.position = Vector3.right * 19f;
+            Hold(10f);
+            Assert.Equal((false, true, false, false), (first.isPlayerDead, first.isInsideFactory, first.isInHangarShipRoom, first.isInElevator));
+        }
+        finally
+        {
+            requireShip.BoxedValue = true;
+        }
     }
 
     [Fact]

@@ -13,6 +13,7 @@ public class GrabbableObject : NetworkBehaviour
     public bool grabbable = true;
     public bool isHeld;
     public bool isPocketed;
+    public bool isInFactory;
     public bool isHeldByEnemy;
     public bool heldByEnemy;
     public PlayerControllerB playerHeldBy;
