@@ -1,6 +1,6 @@
 // Jobs D7-D9: Masked corpses, possession and animation, with the mods they work with, through the loaded plugin.
-using GameNetcodeStuff;
 using BepInEx.Configuration;
+using GameNetcodeStuff;
 using HarmonyLib;
 using ModelReplacement;
 using ModelReplacement.Monobehaviors.Enemies;
