@@ -22,16 +22,16 @@ namespace EnemyCompatibilityFixes
         const string ProgressRequestMessage = "ECF_Revive_Progress_Request";
         const string ProgressSyncMessage = "ECF_Revive_Progress_Sync";
         const float ReviveDistance = 2.75f;
-        static BepInEx.Configuration.ConfigEntry<bool> _enabled;
-        static BepInEx.Configuration.ConfigEntry<int> _revivesPerPlayer;
-        static BepInEx.Configuration.ConfigEntry<float> _timeLimit;
-        static BepInEx.Configuration.ConfigEntry<float> _holdTime;
-        static BepInEx.Configuration.ConfigEntry<KeyboardShortcut> _reviveKey;
-        static BepInEx.Configuration.ConfigEntry<int> _health;
-        static BepInEx.Configuration.ConfigEntry<bool> _requireShip;
-        static BepInEx.Configuration.ConfigEntry<bool> _confirmTeleport;
-        static BepInEx.Configuration.ConfigEntry<bool> _resetPoltergeist;
-        static BepInEx.Logging.ManualLogSource _logger;
+        static ConfigEntry<bool> _enabled;
+        static ConfigEntry<int> _revivesPerPlayer;
+        static ConfigEntry<float> _timeLimit;
+        static ConfigEntry<float> _holdTime;
+        static ConfigEntry<KeyboardShortcut> _reviveKey;
+        static ConfigEntry<int> _health;
+        static ConfigEntry<bool> _requireShip;
+        static ConfigEntry<bool> _confirmTeleport;
+        static ConfigEntry<bool> _resetPoltergeist;
+        static ManualLogSource _logger;
         static readonly Dictionary<int, BodyRecord> Bodies = new Dictionary<int, BodyRecord>();
         static readonly Dictionary<int, int> UsedRevives = new Dictionary<int, int>();
         static readonly HashSet<int> RevivedPlayersThisDay = new HashSet<int>();
@@ -74,7 +74,7 @@ namespace EnemyCompatibilityFixes
             internal float Expires;
         }
 
-        internal static void Initialize(BepInEx.Configuration.ConfigEntry<bool> enabled, BepInEx.Configuration.ConfigEntry<int> revivesPerPlayer, BepInEx.Configuration.ConfigEntry<float> timeLimit, BepInEx.Configuration.ConfigEntry<float> holdTime, BepInEx.Configuration.ConfigEntry<KeyboardShortcut> reviveKey, BepInEx.Configuration.ConfigEntry<int> health, BepInEx.Configuration.ConfigEntry<bool> requireShip, BepInEx.Configuration.ConfigEntry<bool> confirmTeleport, BepInEx.Configuration.ConfigEntry<bool> resetPoltergeist, BepInEx.Logging.ManualLogSource logger)
+        internal static void Initialize(ConfigEntry<bool> enabled, ConfigEntry<int> revivesPerPlayer, ConfigEntry<float> timeLimit, ConfigEntry<float> holdTime, ConfigEntry<KeyboardShortcut> reviveKey, ConfigEntry<int> health, ConfigEntry<bool> requireShip, ConfigEntry<bool> confirmTeleport, ConfigEntry<bool> resetPoltergeist, ManualLogSource logger)
         {
             _enabled = enabled;
             _revivesPerPlayer = revivesPerPlayer;
@@ -97,7 +97,7 @@ namespace EnemyCompatibilityFixes
                 return false;
             }
 
-            int slot = System.Array.IndexOf(round.allPlayerScripts, local);
+            int slot = Array.IndexOf(round.allPlayerScripts, local);
             return slot >= 0 && RevivedPlayersThisDay.Contains(slot);
         }
 
@@ -141,18 +141,18 @@ namespace EnemyCompatibilityFixes
             if (Time.realtimeSinceStartup >= _nextScan)
             {
                 _nextScan = Time.realtimeSinceStartup + 0.25f;
-                foreach (GameNetcodeStuff.PlayerControllerB player in round.allPlayerScripts ?? System.Array.Empty<GameNetcodeStuff.PlayerControllerB>())
+                foreach (PlayerControllerB player in round.allPlayerScripts ?? Array.Empty<PlayerControllerB>())
                 {
                     if (player != null && player.isPlayerDead && player.deadBody != null)
                     {
-                        int body_id = player.deadBody.playerObjectId;
+                        int bodyId = player.deadBody.playerObjectId;
                         if (MaskedBodyPatch.HasLivingMaskedForPlayer(player))
                         {
-                            RemoveRecord(body_id);
+                            RemoveRecord(bodyId);
                         }
-                        else if (!Bodies.ContainsKey(body_id))
+                        else if (!Bodies.ContainsKey(bodyId))
                         {
-                            Bodies[body_id] = CreateBodyRecord(player.deadBody);
+                            Bodies[bodyId] = CreateBodyRecord(player.deadBody);
                         }
                     }
                 }
@@ -224,21 +224,21 @@ namespace EnemyCompatibilityFixes
                 return true;
             }
 
-            int body_id = player.deadBody.playerObjectId;
-            if (!IsLocallyRevivable(body_id))
+            int bodyId = player.deadBody.playerObjectId;
+            if (!IsLocallyRevivable(bodyId))
             {
                 return true;
             }
             float now = Time.realtimeSinceStartup;
-            if (_pendingTeleportBody != body_id || now > _pendingTeleportUntil)
+            if (_pendingTeleportBody != bodyId || now > _pendingTeleportUntil)
             {
-                _pendingTeleportBody = body_id;
+                _pendingTeleportBody = bodyId;
                 _pendingTeleportUntil = now + 5f;
                 HUDManager.Instance?.DisplayTip("Revive still possible", "Teleporting this body will prevent revival. Press the teleporter again within 5 seconds to confirm.", true, false, "ECF_REVVIVE_TELEPORT_WARNING");
                 return false;
             }
             _pendingTeleportBody = -1;
-            Forfeit(body_id);
+            Forfeit(bodyId);
             return true;
         }
 
@@ -294,19 +294,19 @@ namespace EnemyCompatibilityFixes
             {
                 GameObject marker = new GameObject("ECF Revive Marker");
                 marker.layer = 9;
-                GameObject label_object = new GameObject("ECF Revive Countdown");
-                label_object.transform.SetParent(marker.transform, false);
-                label_object.transform.localPosition = Vector3.up * 0.2f;
-                TextMeshPro label = label_object.AddComponent<TextMeshPro>();
+                GameObject labelObject = new GameObject("ECF Revive Countdown");
+                labelObject.transform.SetParent(marker.transform, false);
+                labelObject.transform.localPosition = Vector3.up * 0.2f;
+                TextMeshPro label = labelObject.AddComponent<TextMeshPro>();
                 label.alignment = TextAlignmentOptions.Center;
                 label.fontSize = 2.2f;
                 label.color = new Color(0.30f, 1f, 0.45f, 1f);
                 label.enableWordWrapping = false;
                 label.rectTransform.sizeDelta = new Vector2(6f, 2f);
-                GameObject symbol_object = new GameObject("ECF Revive Arrow");
-                symbol_object.transform.SetParent(marker.transform, false);
-                symbol_object.transform.localPosition = Vector3.down * 0.22f;
-                LineRenderer symbol = symbol_object.AddComponent<LineRenderer>();
+                GameObject symbolObject = new GameObject("ECF Revive Arrow");
+                symbolObject.transform.SetParent(marker.transform, false);
+                symbolObject.transform.localPosition = Vector3.down * 0.22f;
+                LineRenderer symbol = symbolObject.AddComponent<LineRenderer>();
                 symbol.useWorldSpace = false;
                 symbol.positionCount = 3;
                 symbol.SetPositions(new Vector3[] { new Vector3(-0.18f, 0.12f, 0f), new Vector3(0f, -0.12f, 0f), new Vector3(0.18f, 0.12f, 0f) });
@@ -367,13 +367,13 @@ namespace EnemyCompatibilityFixes
                 return;
             }
 
-            Vector3 marker_position = GetBodyMarkerPosition(record.Body);
-            marker_position.y += 0.75f;
+            Vector3 markerPosition = GetBodyMarkerPosition(record.Body);
+            markerPosition.y += 0.75f;
             if (record.Available)
             {
-                marker_position.y += Mathf.Sin(Time.realtimeSinceStartup * 2.5f + record.BobOffset) * 0.08f;
+                markerPosition.y += Mathf.Sin(Time.realtimeSinceStartup * 2.5f + record.BobOffset) * 0.08f;
             }
-            record.Marker.transform.position = marker_position;
+            record.Marker.transform.position = markerPosition;
 
             if (Camera.main != null)
             {
@@ -814,14 +814,14 @@ namespace EnemyCompatibilityFixes
 
             StartOfRound round = StartOfRound.Instance;
             PlayerControllerB player = round?.allPlayerScripts?.FirstOrDefault(candidate => candidate != null && candidate.actualClientId == sender);
-            Vector3 marker_position = GetBodyMarkerPosition(record.Body);
-            if (player == null || player.isPlayerDead || (_requireShip.Value && !IsBodyInsideShip(record.Body)) || (record.Body.grabBodyObject != null && record.Body.grabBodyObject.isHeld) || Vector3.Distance(player.transform.position, marker_position) > ReviveDistance + 2f)
+            Vector3 markerPosition = GetBodyMarkerPosition(record.Body);
+            if (player == null || player.isPlayerDead || (_requireShip.Value && !IsBodyInsideShip(record.Body)) || (record.Body.grabBodyObject != null && record.Body.grabBodyObject.isHeld) || Vector3.Distance(player.transform.position, markerPosition) > ReviveDistance + 2f)
             {
                 return;
             }
 
             UsedRevives[id] = GetUsed(id) + 1;
-            Vector3 destination = marker_position + Vector3.up * 0.25f;
+            Vector3 destination = markerPosition + Vector3.up * 0.25f;
             ApplyRevive(id, destination);
 
             using (FastBufferWriter writer = new FastBufferWriter(32, Unity.Collections.Allocator.Temp))
@@ -848,7 +848,7 @@ namespace EnemyCompatibilityFixes
             }
         }
 
-        static void ApplyRevive(int id, Vector3 synchronizedPosition)
+        static void ApplyRevive(int id, Vector3 position)
         {
             StartOfRound round = StartOfRound.Instance;
             if (round?.allPlayerScripts == null || id < 0 || id >= round.allPlayerScripts.Length)
@@ -861,11 +861,8 @@ namespace EnemyCompatibilityFixes
                 return;
             }
             DeadBodyInfo body = player.deadBody;
-            Vector3 position = synchronizedPosition;
 
-            bool local_owner = player.IsOwner;
-
-            if (local_owner && (_resetPoltergeist?.Value ?? false))
+            if (player.IsOwner && (_resetPoltergeist?.Value ?? false))
             {
                 PreparePoltergeistForRevive(round, player);
             }
@@ -907,10 +904,10 @@ namespace EnemyCompatibilityFixes
             player.isPlayerDead = false;
             player.isPlayerControlled = true;
             RestorePlayerNetworkIdentity(round, id, player);
-            bool in_ship = _requireShip.Value || IsBodyInsideShip(body);
-            player.isInElevator = in_ship;
-            player.isInHangarShipRoom = in_ship;
-            player.isInsideFactory = !in_ship && (body?.grabBodyObject?.isInFactory ?? player.isInsideFactory);
+            bool inShip = _requireShip.Value || IsBodyInsideShip(body);
+            player.isInElevator = inShip;
+            player.isInHangarShipRoom = inShip;
+            player.isInsideFactory = !inShip && (body?.grabBodyObject?.isInFactory ?? player.isInsideFactory);
             player.parentedToElevatorLastFrame = false;
             player.setPositionOfDeadPlayer = false;
             player.hasBegunSpectating = false;
@@ -922,8 +919,8 @@ namespace EnemyCompatibilityFixes
             player.ResetZAndXRotation();
             player.Crouch(false);
             player.TeleportPlayer(position, false, 0f, false, true);
-            GameObject model_object = round.allPlayerObjects != null && id < round.allPlayerObjects.Length ? round.allPlayerObjects[id] : player.gameObject;
-            player.DisablePlayerModel(model_object, true, true);
+            GameObject modelObject = round.allPlayerObjects != null && id < round.allPlayerObjects.Length ? round.allPlayerObjects[id] : player.gameObject;
+            player.DisablePlayerModel(modelObject, true, true);
             if (player.playerBodyAnimator != null)
             {
                 player.playerBodyAnimator.SetBool("Limp", false);
@@ -1171,8 +1168,7 @@ namespace EnemyCompatibilityFixes
                     {
                         controller.SetToStartTile();
                     }
-                    MethodInfo refresh = AccessTools.Method(typeof(AdjacentRoomCullingModified), "RefreshVisibility");
-                    refresh?.Invoke(controller, null);
+                    AccessTools.Method(typeof(AdjacentRoomCullingModified), "RefreshVisibility")?.Invoke(controller, null);
                 }
 
                 if (resetCurrentTile && controllers.Length > 0)
@@ -1256,8 +1252,7 @@ namespace EnemyCompatibilityFixes
                 object adapter = AccessTools.Field(adapterType, "instance")?.GetValue(null);
                 if (adapter != null)
                 {
-                    MethodInfo disable = AccessTools.Method(adapterType, "DisableCam");
-                    disable?.Invoke(adapter, null);
+                    AccessTools.Method(adapterType, "DisableCam")?.Invoke(adapter, null);
                 }
 
                 AccessTools.Field(patchesType, "vanillaMode")?.SetValue(null, true);
