@@ -49,8 +49,6 @@ namespace EnemyCompatibilityFixes
 
                 yield return instruction;
             }
-
-            _ = replaced;
         }
 
         private static bool IsControlledOrNotAPlayer(PlayerControllerB player)

@@ -66,7 +66,7 @@ namespace EnemyCompatibilityFixes
             else
             {
                 using var writer = new FastBufferWriter(1, Unity.Collections.Allocator.Temp, -1);
-                manager.CustomMessagingManager.SendNamedMessage(RequestMessage, 0UL, writer, NetworkDelivery.ReliableSequenced);
+                manager.CustomMessagingManager.SendNamedMessage(RequestMessage, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
                 response.displayText = "\nSCP-999 purchase request sent to the host.\n\n";
             }
             return true;
@@ -75,7 +75,7 @@ namespace EnemyCompatibilityFixes
         private static void ReceiveRequest(ulong sender, FastBufferReader reader)
         {
             var manager = NetworkManager.Singleton;
-            if (manager == null || !manager.IsServer || sender == 0UL) return;
+            if (manager == null || !manager.IsServer || sender == NetworkManager.ServerClientId) return;
             TryPurchase(UnityEngine.Object.FindObjectOfType<Terminal>());
         }
 

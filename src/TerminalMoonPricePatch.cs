@@ -206,7 +206,7 @@ internal static class TerminalMoonPricePatch
         var parts = new List<string>();
         if (_enabled.Value)
         {
-            var price = "$" + Math.Max(0, GetCurrentRoutePrice(level)).ToString();
+            var price = "$" + Math.Max(0, GetCurrentRoutePrice(level));
             parts.Add(Color(price, "#70FF70"));
         }
 
