@@ -63,7 +63,7 @@ namespace EnemyCompatibilityFixes
         {
             if (__exception is NullReferenceException)
             {
-                if (System.Threading.Interlocked.Exchange(ref _killNoticeWritten, 1) == 0)
+                if (Interlocked.Exchange(ref _killNoticeWritten, 1) == 0)
                     _logger?.LogWarning("Ignored invalid MinecraftSpiderMod cleanup data while a spider was being removed.");
                 return null;
             }
@@ -90,7 +90,7 @@ namespace EnemyCompatibilityFixes
             if (__exception is NullReferenceException)
             {
                 __result = false;
-                if (System.Threading.Interlocked.Exchange(ref _noticeWritten, 1) == 0)
+                if (Interlocked.Exchange(ref _noticeWritten, 1) == 0)
                     _logger?.LogWarning("Ignored invalid enemy data while SCP-999 was selecting a target.");
                 return null;
             }
@@ -103,7 +103,7 @@ namespace EnemyCompatibilityFixes
             if (!(__exception is NullReferenceException))
                 return __exception;
 
-            if (System.Threading.Interlocked.Exchange(ref _feedNoticeWritten, 1) == 0)
+            if (Interlocked.Exchange(ref _feedNoticeWritten, 1) == 0)
                 _logger?.LogWarning("Ignored SCP-999's missing feed trigger instead of repeating the exception every frame.");
             return null;
         }
@@ -143,7 +143,7 @@ namespace EnemyCompatibilityFixes
                     return true;
 
                 _heldItemField.SetValue(__instance, null);
-                if (System.Threading.Interlocked.Exchange(ref _noticeWritten, 1) == 0)
+                if (Interlocked.Exchange(ref _noticeWritten, 1) == 0)
                     _logger?.LogWarning(
                         $"Prevented ModelReplacementAPI item-slot overflow (slot {slot}, inventory size {size}).");
 
@@ -151,7 +151,7 @@ namespace EnemyCompatibilityFixes
             }
             catch (Exception error)
             {
-                if (System.Threading.Interlocked.Exchange(ref _noticeWritten, 1) == 0)
+                if (Interlocked.Exchange(ref _noticeWritten, 1) == 0)
                     _logger?.LogWarning("Could not validate a ModelReplacementAPI item slot: " + error.Message);
                 return true;
             }
@@ -337,8 +337,8 @@ namespace EnemyCompatibilityFixes
                     _dungeonFieldsResolved = _runtimeGeneratorField != null && _lengthMultiplierField != null;
                 }
 
-                object synchronousGenerator = _runtimeGeneratorField?.GetValue(dungeon);
-                object raw = _lengthMultiplierField?.GetValue(synchronousGenerator);
+                object generator = _runtimeGeneratorField?.GetValue(dungeon);
+                object raw = _lengthMultiplierField?.GetValue(generator);
                 return raw is float value && !float.IsNaN(value) && !float.IsInfinity(value)
                     ? Mathf.Max(1f, value)
                     : 1f;
@@ -372,7 +372,7 @@ namespace EnemyCompatibilityFixes
                     return true;
 
                 object raw = _targetPlayerIndex.GetValue(state);
-                if (raw is int && (int)raw >= 0)
+                if (raw is int index && index >= 0)
                     return true;
 
                 if (Interlocked.Exchange(ref _logged, 1) == 0)
@@ -523,7 +523,7 @@ namespace EnemyCompatibilityFixes
             for (int index = level.spawnableScrap.Count - 1; index >= 0; index--)
             {
                 var spawn = level.spawnableScrap[index];
-                if (IsBlockedBrokenAxeName(spawn?.spawnableItem?.itemName, blocked))
+                if (IsBlockedScrapName(spawn?.spawnableItem?.itemName, blocked))
                 {
                     state.RemovedScrap.Add(new KeyValuePair<int, SpawnableItemWithRarity>(index, spawn));
                     level.spawnableScrap.RemoveAt(index);
@@ -534,7 +534,7 @@ namespace EnemyCompatibilityFixes
                 _logger?.LogInfo($"Temporarily removed {state.RemovedScrap.Count} blocked item(s) from {level.PlanetName}'s world scrap pool.");
         }
 
-        private static bool IsBlockedBrokenAxeName(string name, HashSet<string> blocked)
+        private static bool IsBlockedScrapName(string name, HashSet<string> blocked)
         {
             if (string.IsNullOrWhiteSpace(name))
                 return false;

@@ -31,7 +31,7 @@ internal static class HoarderBugItemGuard
             removed = items.RemoveAll(item => item == null || item.itemGrabbableObject == null);
         }
 
-        bool ready = StartOfRound.Instance != null && __instance != null && ((EnemyAI)__instance).eye != null;
+        bool ready = StartOfRound.Instance != null && __instance != null && __instance.eye != null;
         if ((removed > 0 || !ready) && Interlocked.Exchange(ref _logged, 1) == 0)
         {
             _logger?.LogWarning($"Cleaned invalid Hoarder Bug item state ({removed} destroyed reference(s) removed).");
@@ -65,8 +65,8 @@ internal static class EmergencyDiceGuard
 
     public static bool BerthaPrefix()
     {
-        Type moddedGetEnemies = AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType("MysteryDice.Patches.GetEnemies", false)).FirstOrDefault(type => type != null);
-        object bertha = moddedGetEnemies == null ? null : AccessTools.Field(moddedGetEnemies, "Bertha")?.GetValue(null);
+        Type getEnemiesType = AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType("MysteryDice.Patches.GetEnemies", false)).FirstOrDefault(type => type != null);
+        object bertha = getEnemiesType == null ? null : AccessTools.Field(getEnemiesType, "Bertha")?.GetValue(null);
         object spawnable = bertha == null ? null : AccessTools.Field(bertha.GetType(), "prefabToSpawn")?.GetValue(bertha);
         GameObject lever = GameObject.Find("StartGameLever");
         if (bertha != null && spawnable is GameObject prefab && lever != null && RoundManager.Instance?.mapPropsContainer != null) return true;
@@ -80,8 +80,8 @@ internal static class EmergencyDiceGuard
 
     public static bool MovingTrapsPrefix()
     {
-        Type moddedGetEnemies = AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType("MysteryDice.Patches.GetEnemies", false)).FirstOrDefault(type => type != null);
-        if ((moddedGetEnemies == null ? null : AccessTools.Field(moddedGetEnemies, "SpawnableTP")?.GetValue(null)) != null) return true;
+        Type getEnemiesType = AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType("MysteryDice.Patches.GetEnemies", false)).FirstOrDefault(type => type != null);
+        if ((getEnemiesType == null ? null : AccessTools.Field(getEnemiesType, "SpawnableTP")?.GetValue(null)) != null) return true;
 
         if (Interlocked.Exchange(ref _movingTrapsLogged, 1) == 0)
         {
@@ -126,9 +126,9 @@ internal static class MimicsInteriorPatch
 
             if (!CreatedMimics.Contains(mimic)) CreatedMimics.Add(mimic);
 
-            var eyeFrame = original.transform.childCount > 0 ? original.transform.GetChild(0) : null;
+            var originalFrame = original.transform.childCount > 0 ? original.transform.GetChild(0) : null;
             var mimicRenderers = mimic.GetComponentsInChildren<Renderer>(true).Where(renderer => renderer != null).ToArray();
-            if (eyeFrame == null || mimicRenderers.Length == 0) return;
+            if (originalFrame == null || mimicRenderers.Length == 0) return;
 
             Bounds opening = mimicRenderers[0].bounds;
             for (int i = 1; i < mimicRenderers.Length; i++) opening.Encapsulate(mimicRenderers[i].bounds);
@@ -137,9 +137,9 @@ internal static class MimicsInteriorPatch
             // Keep the original entrance model intact. Overlapping renderers can
             // stack, so only the overlap is hidden; every part that does not
             // intersect the Mimics opening remains in place around it.
-            eyeFrame.gameObject.SetActive(true);
+            originalFrame.gameObject.SetActive(true);
             int hidden = 0, wall = 0;
-            foreach (var renderer in eyeFrame.GetComponentsInChildren<Renderer>(true))
+            foreach (var renderer in originalFrame.GetComponentsInChildren<Renderer>(true))
             {
                 if (renderer == null) continue;
                 bool intersects = renderer.bounds.Intersects(opening);
@@ -148,7 +148,7 @@ internal static class MimicsInteriorPatch
             }
 
             // Remove only the collider inside the created opening.
-            foreach (var collider in eyeFrame.GetComponentsInChildren<Collider>(true))
+            foreach (var collider in originalFrame.GetComponentsInChildren<Collider>(true))
             {
                 if (collider != null && collider.enabled && collider.bounds.Intersects(opening))
                 {
@@ -218,24 +218,24 @@ internal static class MimicsInteriorPatch
         _nextMimicAudit = Time.unscaledTime + 2f;
         for (int i = CreatedMimics.Count - 1; i >= 0; i--)
         {
-            var m = CreatedMimics[i];
-            if (m == null)
+            var mimic = CreatedMimics[i];
+            if (mimic == null)
             {
                 CreatedMimics.RemoveAt(i);
                 continue;
             }
 
-            if (!m.gameObject.activeSelf) m.gameObject.SetActive(true);
-            var renderers = m.GetComponentsInChildren<Renderer>(true);
+            if (!mimic.gameObject.activeSelf) mimic.gameObject.SetActive(true);
+            var renderers = mimic.GetComponentsInChildren<Renderer>(true);
             foreach (var renderer in renderers)
             {
                 if (renderer != null && !renderer.enabled) renderer.enabled = true;
             }
 
-            int id = m.GetInstanceID();
+            int id = mimic.GetInstanceID();
             if (AuditedMimics.Add(id))
             {
-                _logger?.LogInfo($"Mimics exit audit: active={m.gameObject.activeInHierarchy}, renderers={renderers.Count(renderer => renderer != null && renderer.enabled)}, position={m.transform.position}, parent={m.transform.parent?.name ?? "none"}.");
+                _logger?.LogInfo($"Mimics exit audit: active={mimic.gameObject.activeInHierarchy}, renderers={renderers.Count(renderer => renderer != null && renderer.enabled)}, position={mimic.transform.position}, parent={mimic.transform.parent?.name ?? "none"}.");
             }
         }
     }
@@ -293,7 +293,7 @@ internal static class CoronerMimicsCompatibility
                 && Nullable.GetUnderlyingType(method.GetParameters()[1].ParameterType) == null);
     }
 
-    public static bool HandleKillPrefix(int playerId)
+    public static bool HandleKill(int playerId)
     {
         try
         {
@@ -317,7 +317,7 @@ internal static class CoronerMimicsCompatibility
         try
         {
             int? playerId = __instance == null ? null : AccessTools.Field(__instance.GetType(), "playerId")?.GetValue(__instance) as int?;
-            if (playerId != null) HandleKillPrefix(playerId.Value);
+            if (playerId != null) HandleKill(playerId.Value);
         }
         catch (Exception ex)
         {
@@ -450,7 +450,7 @@ internal static class SymbiosisHoarderItemUsePatch
 
     public sealed class EnemyRollState
     {
-        internal GameNetcodeStuff.PlayerControllerB Player;
+        internal PlayerControllerB Player;
         internal bool WasInside;
     }
 }

@@ -170,7 +170,7 @@ namespace EnemyCompatibilityFixes
 
         private void Awake()
         {
-            RemoveLegacyVersionSection();
+            RemoveLegacyConfigEntries();
             BindFixSettings();
             BindGameplaySettings();
             _harmony = new Harmony(PluginGuid);
@@ -209,7 +209,7 @@ namespace EnemyCompatibilityFixes
             Logger.LogInfo($"{PluginName} {PluginVersion} loaded.");
         }
 
-        private void RemoveLegacyVersionSection()
+        private void RemoveLegacyConfigEntries()
         {
             if (RemoveLegacyConfigEntry(new ConfigDefinition("ZZZ Version", "Installed version")) |
                 RemoveLegacyConfigEntry(new ConfigDefinition("Fixes", "Fix Permanent Moons disconnect")) |

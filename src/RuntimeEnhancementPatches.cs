@@ -196,7 +196,7 @@ internal static class MotionBlurPatch
         {
             Type[] types;
             try { types = assembly.GetTypes(); }
-            catch (ReflectionTypeLoadException exception) { types = exception.Types.Where(type => type != null).Select(type => type!).ToArray(); }
+            catch (ReflectionTypeLoadException exception) { types = exception.Types.Where(type => type != null).ToArray(); }
             catch { continue; }
             foreach (var type in types)
             {
@@ -285,18 +285,18 @@ internal static class InteriorWeightPatch
             var current = (int)_rarityField.GetValue(entry)!;
             if (current <= 0)
                 continue;
-            var compartmentAdjusted = exponent <= 0f
+            var adjustedRarity = exponent <= 0f
                 ? 1
                 : Math.Max(1, Mathf.RoundToInt(Mathf.Pow(current, exponent)));
             if (IsMinecraftInterior(entry))
             {
-                compartmentAdjusted = Math.Max(1, Mathf.RoundToInt(compartmentAdjusted * Mathf.Clamp(_minecraftPercent!.Value, 0, 100) / 100f));
+                adjustedRarity = Math.Max(1, Mathf.RoundToInt(adjustedRarity * Mathf.Clamp(_minecraftPercent!.Value, 0, 100) / 100f));
                 if (Interlocked.Exchange(ref _minecraftNoticeWritten, 1) == 0)
                     _logger?.LogInfo($"Reduced Minecraft interior selection weight to {_minecraftPercent.Value}% of its generally adjusted value.");
             }
-            if (compartmentAdjusted == current)
+            if (adjustedRarity == current)
                 continue;
-            _rarityField.SetValue(entry, compartmentAdjusted);
+            _rarityField.SetValue(entry, adjustedRarity);
             adjusted++;
         }
         if (adjusted > 0 && Interlocked.Exchange(ref _noticeWritten, 1) == 0)

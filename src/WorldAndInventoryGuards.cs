@@ -45,10 +45,10 @@ internal static class SurfacedHazardFilter
         int removed = 0;
         foreach (UnityEngine.Object item in UnityEngine.Object.FindObjectsOfType(_seamineType))
         {
-            NetworkObject? network_object = (item as Component)?.GetComponentInParent<NetworkObject>();
-            if (network_object == null) continue;
-            if (network_object.IsSpawned) network_object.Despawn();
-            else UnityEngine.Object.Destroy(network_object.gameObject);
+            NetworkObject? networkObject = (item as Component)?.GetComponentInParent<NetworkObject>();
+            if (networkObject == null) continue;
+            if (networkObject.IsSpawned) networkObject.Despawn();
+            else UnityEngine.Object.Destroy(networkObject.gameObject);
             removed++;
         }
         if (removed > 0 && Interlocked.Exchange(ref _logged, 1) == 0)
@@ -64,10 +64,10 @@ internal static class SurfacedHazardFilter
             object? generator = wrapper?.GetType().GetField("Generator")?.GetValue(wrapper) ?? wrapper?.GetType().GetProperty("Generator")?.GetValue(wrapper, null);
             object? dungeon = generator?.GetType().GetProperty("CurrentDungeon")?.GetValue(generator, null);
             object? flow = dungeon?.GetType().GetProperty("DungeonFlow")?.GetValue(dungeon, null);
-            string flow_name = (flow as UnityEngine.Object)?.name ?? string.Empty;
+            string flowName = (flow as UnityEngine.Object)?.name ?? string.Empty;
             return (_blocklist?.Value ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(value => value.Trim())
-                .Any(value => value.Length > 0 && flow_name.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0);
+                .Any(value => value.Length > 0 && flowName.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0);
         }
         catch { return false; }
     }
