@@ -1,4 +1,4 @@
-// Jobs F13-F24: compatibility guards, part 2. Each mod's fault happens in its stand-in; the guard the plugin
+// Jobs F13-F24: the other compatibility guards. Each mod's fault happens in its stand-in; the guard the plugin
 // installs handles it, and good input still runs the original.
 using BepInEx.Configuration;
 using Coroner;
@@ -21,7 +21,7 @@ using Xunit;
 
 namespace EnemyCompatibilityFixes.Tests;
 
-public class GuardTests2
+public partial class GuardTests
 {
     private static T Enemy<T>(Vector3 position, int state = 0) where T : EnemyAI
     {

@@ -1,5 +1,5 @@
-// Jobs F1-F12: compatibility guards. Each other mod's (or the game's) fault happens in its stand-in; the guard the
-// plugin installed handles it, and good input still runs the original.
+// Jobs F1-F12: the compatibility guards that the [Fixes] settings switch. Each other mod's (or the game's) fault
+// happens in its stand-in; the guard the plugin installed handles it, and good input still runs the original.
 using BepInEx;
 using BepInEx.Bootstrap;
 using BetterSprayPaint.Ngo;
@@ -18,7 +18,7 @@ using Xunit;
 
 namespace EnemyCompatibilityFixes.Tests;
 
-public class GuardTests1
+public partial class GuardTests
 {
     private static bool Logged(string text) => Host.Log.Count(line => line.EndsWith(text)) == 1;
 
